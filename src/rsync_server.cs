@@ -417,6 +417,25 @@ namespace rsync_server
         }
     }
 
+    public class rsync_server : ServiceBase
+    {
+        /// <summary>
+        /// 文件监听
+        /// </summary>
+        public RsyncWatcher watcher;
+
+        public rsync_server()
+        {
+            ServiceName = "rsync_server";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            watcher = new RsyncWatcher();
+            watcher.Start();
+        }
+    }
+
     static class Program
     {
         /// <summary>
