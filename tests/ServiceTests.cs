@@ -37,10 +37,11 @@ namespace rsync_server.Tests
             return File.Exists(ErrorLog) ? File.ReadAllText(ErrorLog) : "";
         }
 
-        // Starts the service with ALNEZA at alneza, runs body, then kills the pid in the lock file.
+        // Starts the service with ALNEZA at alneza and a new error log, runs body, then kills the pid in the lock file.
         static void WithService(string alneza, Action body)
         {
             string lockFile = Path.Combine(alneza, "rsync_server.lock");
+            if (File.Exists(ErrorLog)) File.Delete(ErrorLog);
             var start = new ProcessStartInfo("mono-service", "-d:" + ExeDir + " -l:" + lockFile + " rsync_server.exe") { UseShellExecute = false };
             start.EnvironmentVariables["ALNEZA"] = alneza;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -67,7 +68,6 @@ namespace rsync_server.Tests
         [Fact]
         public void Start_without_config_logs_it()
         {
-            if (File.Exists(ErrorLog)) File.Delete(ErrorLog);
             WithService(NewFolder(), () =>
                 Assert.True(WaitFor(() => ErrorLogText().Contains("config配置文件不存在."))));
         }
