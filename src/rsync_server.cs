@@ -86,7 +86,7 @@ namespace rsync_server
             System.Diagnostics.Process p = new System.Diagnostics.Process();
             p.StartInfo.FileName = "cmd.exe";        //确定程序名
             p.StartInfo.UseShellExecute = false;     //Shell的使用
-            p.StartInfo.RedirectStandardError = false; //重定向标准错误输出
+            p.StartInfo.RedirectStandardError = returnError; //重定向标准错误输出
             p.StartInfo.RedirectStandardInput = true; //重定向输入
             p.StartInfo.RedirectStandardOutput = true; //重定向标准输出
             p.StartInfo.CreateNoWindow = true;      //设置置不显示示窗口
@@ -108,6 +108,11 @@ namespace rsync_server
                 {
                     strResult = p.StandardOutput.ReadToEnd();//命令的输出结果
                 }
+                p.WaitForExit();
+                p.StandardInput.Close();
+                p.StandardOutput.Close();
+                if (returnError) p.StandardError.Close();
+                p.Close();
             }
             return strResult;
         }
@@ -137,8 +142,9 @@ namespace rsync_server
             {
                 return JsonConvert.DeserializeObject(JsonStr, MyType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                error_logs("json_error ->> " + e.ToString());
                 return null;
             }
         }
@@ -298,8 +304,9 @@ namespace rsync_server
                 }
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                error_logs("start_error ->> " + ex.ToString());
             }
             return false;
         }
