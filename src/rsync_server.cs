@@ -34,8 +34,7 @@ namespace rsync_server
         /// </summary>
         public string format_path(string file_path)
         {
-            string real_path = file_path.Replace("\\", "/");
-            return real_path;
+            return file_path.Replace("\\", "/");
         }
 
         /// <summary>
