@@ -51,11 +51,11 @@ namespace rsync_server
                 DateTime NowDate = DateTime.Now;
                 string filename = logPath + "\\error.log";
                 Encoding code = Encoding.Default;
-                string strings = "[" + NowDate.ToString() + "] " + str + "\r\n";
-                byte[] strings2 = code.GetBytes(strings);
+                string line = "[" + NowDate.ToString() + "] " + str + "\r\n";
+                byte[] bytes = code.GetBytes(line);
                 FileStream fs = File.OpenWrite(filename);
                 fs.Position = fs.Length;
-                fs.Write(strings2, 0, strings2.Length);
+                fs.Write(bytes, 0, bytes.Length);
                 fs.Close();
             }
             catch (Exception e)
