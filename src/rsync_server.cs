@@ -88,7 +88,7 @@ namespace rsync_server
             p.StartInfo.RedirectStandardError = returnError; //重定向标准错误输出
             p.StartInfo.RedirectStandardInput = true; //重定向输入
             p.StartInfo.RedirectStandardOutput = true; //重定向标准输出
-            p.StartInfo.CreateNoWindow = true;      //设置置不显示示窗口
+            p.StartInfo.CreateNoWindow = true;      //设置不显示窗口
             p.Start();
             p.StandardInput.WriteLine(command);
             p.StandardInput.WriteLine("exit");
